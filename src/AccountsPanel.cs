@@ -120,16 +120,18 @@ namespace BelbeFen
             if (IsDisposed) return;
             _list.SuspendLayout();
             // Rows are rebuilt from scratch on every change, so each old row is disposed here to
-            // free its handle and context menu.
-            foreach (Control c in _list.Controls) c.Dispose();
+            // free its handle and context menu. _empty is kept for the next empty list.
+            var old = new List<Control>();
+            foreach (Control c in _list.Controls) if (c != _empty) old.Add(c);
             _list.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
 
             List<SavedAccount> all = Contas.All();
             if (all.Count == 0) { _list.Controls.Add(_empty); }
             // Each row is brought to front, so it docks below the rows already placed. Walking the
-            // list backwards puts the last entry of Contas.All() at the top. Changing the loop
-            // direction or dropping BringToFront reverses the order.
-            for (int i = all.Count - 1; i >= 0; i--)
+            // list from the start puts the first entry of Contas.All() (the most recent) at the
+            // top. Changing the loop direction or dropping BringToFront reverses the order.
+            for (int i = 0; i < all.Count; i++)
             {
                 AccountRow row = new AccountRow(all[i], this);
                 row.Dock = DockStyle.Top;

@@ -170,10 +170,11 @@ namespace BelbeFen
             _pill.Monitor = _monitor;
             _onlineTimer.Tick += delegate { RefreshPlayers(); };
 
-            // Tamanho padrão para caber o jogo (1000×600) no tamanho salvo; nunca maior que a tela.
+            // Tamanho padrão para caber o jogo (1000×600) no tamanho salvo, mais o painel de contas
+            // quando visível; nunca maior que a tela.
             MinimumSize = new Size(1008, 647);   // faixa + borda de 4
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-            Size def = new Size(Math.Max(1000, settings.Width) + Edge * 2, Math.Max(600, settings.Height) + BarH + Edge * 2);
+            Size def = new Size(Math.Max(1000, settings.Width) + (settings.PainelContas ? AccountsPanel.PanelW : 0) + Edge * 2, Math.Max(600, settings.Height) + BarH + Edge * 2);
             if (def.Width > wa.Width || def.Height > wa.Height)
             { def = new Size(Math.Min(def.Width, wa.Width), Math.Min(def.Height, wa.Height)); settings.Maximized = true; }
             Size = def;
@@ -432,7 +433,7 @@ namespace BelbeFen
             ContextMenuStrip m = new ContextMenuStrip();
             m.ShowImageMargin = true;
             m.Items.Add(L.T("Limpar Cache"), null, delegate { ClearCache(); });
-            m.Items.Add(L.T(""), null, delegate { Screenshot(); });
+            m.Items.Add(L.T("Printscreen"), null, delegate { Screenshot(); });
             _sound = new ToolStripMenuItem(L.T(_settings.Muted ? "Som: ON" : "Som: OFF"), null,
                 delegate { SetMuted(!_settings.Muted); });
             m.Items.Add(_sound);

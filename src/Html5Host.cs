@@ -85,13 +85,12 @@ namespace BelbeFen
             return null;
         }
 
-        /// <summary>Modo OBS conforme a opção do launcher: "sempre" liga, "nunca" e "auto" desligam; outro valor segue a detecção do processo.</summary>
+        /// <summary>Modo OBS conforme a opção do launcher: "sempre" liga, "nunca" desliga; "auto" (e valor inválido) segue a detecção do processo.</summary>
         public static bool ObsLigado(Settings s)
         {
             string obs = s != null && Settings.ObsOk(s.Obs) ? s.Obs : "auto";
             if (obs == "sempre") return true;
             if (obs == "nunca") return false;
-            if (obs == "auto") return false;
             return ObsAberto() != null;
         }
 
