@@ -102,3 +102,77 @@ namespace BelbeFen.Tests
         public void Dispose() { try { _l.Stop(); _l.Close(); } catch (Exception) { } }
     }
 }
+
+namespace BelbeFen.Tests
+{
+    /// <summary>Mexe nos controles do launcher como o usuário: campos privados, Enter num botão, diálogos modais.</summary>
+    static class Ui
+    {
+        public static T Get<T>(object o, string field)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                if (f != null) return (T)f.GetValue(o);
+            }
+            throw new MissingFieldException(o.GetType().Name, field);
+        }
+
+        /// <summary>Enter com o foco no controle (GoldButton: Pressed).</summary>
+        public static void Press(System.Windows.Forms.Control c)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Return) });
+        }
+
+        /// <summary>Roda a fila de mensagens até a condição valer (false: tempo esgotado).</summary>
+        public static bool Pump(Func<bool> until, int ms = 15000)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!until())
+            {
+                if (sw.ElapsedMilliseconds > ms) return false;
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        /// <summary>Quando um diálogo modal abrir (ShowDialog roda a fila), entrega-o a act.</summary>
+        public static void WhenDialog(Action<System.Windows.Forms.Form> act)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
+                    if (f.Modal && f.Visible)
+                    {
+                        t.Stop(); t.Dispose();
+                        act(f);
+                        return;
+                    }
+            };
+            t.Start();
+        }
+
+        /// <summary>Os textos de todos os controles dentro de c.</summary>
+        public static string Texts(System.Windows.Forms.Control c)
+        {
+            var sb = new StringBuilder(c.Text).Append('\n');
+            foreach (System.Windows.Forms.Control k in c.Controls) sb.Append(Texts(k));
+            return sb.ToString();
+        }
+
+        /// <summary>O botão dourado de texto dado dentro de c.</summary>
+        public static GoldButton Button(System.Windows.Forms.Control c, string text)
+        {
+            foreach (System.Windows.Forms.Control k in c.Controls)
+            {
+                if (k is GoldButton && k.Text == text) return (GoldButton)k;
+                GoldButton b = Button(k, text);
+                if (b != null) return b;
+            }
+            return null;
+        }
+    }
+}
