@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -105,6 +107,17 @@ namespace BelbeFen.Tests
 
 namespace BelbeFen.Tests
 {
+    /// <summary>Continuações voltam pela fila desta thread, como na UI do launcher (o contexto WinForms
+    /// do Mono fica na thread que o criou primeiro, e o xunit troca de thread).</summary>
+    sealed class UiContext : SynchronizationContext, IDisposable
+    {
+        readonly Control _c = new Control();
+        readonly SynchronizationContext _old = Current;
+        public UiContext() { IntPtr h = _c.Handle; SetSynchronizationContext(this); }
+        public override void Post(SendOrPostCallback d, object state) { _c.BeginInvoke(d, state); }
+        public void Dispose() { SetSynchronizationContext(_old); _c.Dispose(); }
+    }
+
     /// <summary>Mexe nos controles do launcher como o usuário: campos privados, Enter num botão, diálogos modais.</summary>
     static class Ui
     {
@@ -119,10 +132,10 @@ namespace BelbeFen.Tests
         }
 
         /// <summary>Enter com o foco no controle (GoldButton: Pressed).</summary>
-        public static void Press(System.Windows.Forms.Control c)
+        public static void Press(Control c)
         {
-            typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(c, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Return) });
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c, new object[] { new KeyEventArgs(Keys.Return) });
         }
 
         /// <summary>Roda a fila de mensagens até a condição valer (false: tempo esgotado).</summary>
@@ -132,41 +145,65 @@ namespace BelbeFen.Tests
             while (!until())
             {
                 if (sw.ElapsedMilliseconds > ms) return false;
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
                 Thread.Sleep(10);
             }
             return true;
         }
 
-        /// <summary>Quando um diálogo modal abrir (ShowDialog roda a fila), entrega-o a act.</summary>
-        public static void WhenDialog(Action<System.Windows.Forms.Form> act)
+        /// <summary>
+        /// Quando um diálogo modal abrir (ShowDialog roda a fila), entrega-o a act; pula o de baixo (over)
+        /// e fecha o que ficar aberto (um inesperado após 5 s), para um teste quebrado não travar a execução.
+        /// </summary>
+        public static System.Windows.Forms.Timer WhenDialog(Form over, Action<Form> act)
         {
             var t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += delegate
             {
-                foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
-                    if (f.Modal && f.Visible)
+                foreach (Form f in Application.OpenForms)
+                    if (f.Modal && f.Visible && f != over)
                     {
-                        t.Stop(); t.Dispose();
-                        act(f);
+                        t.Stop();
+                        var stray = new System.Windows.Forms.Timer { Interval = 5000 };
+                        stray.Tick += delegate
+                        {
+                            foreach (Form g in Application.OpenForms)
+                                if (g.Modal && g.Visible && g != f && g != over) g.DialogResult = DialogResult.Abort;
+                        };
+                        stray.Start();
+                        using (stray)
+                        using (new UiContext())
+                            try { act(f); } catch (Exception) { }
+                        if (f.DialogResult == DialogResult.None) f.DialogResult = DialogResult.Abort;
                         return;
                     }
             };
             t.Start();
+            return t;
+        }
+
+        /// <summary>Roda start com as continuações nesta thread e espera a tarefa acabar.</summary>
+        public static bool OnUi(Func<Task> start)
+        {
+            using (new UiContext())
+            {
+                Task t = start();
+                return Pump(delegate { return t.IsCompleted; }, 20000);
+            }
         }
 
         /// <summary>Os textos de todos os controles dentro de c.</summary>
-        public static string Texts(System.Windows.Forms.Control c)
+        public static string Texts(Control c)
         {
             var sb = new StringBuilder(c.Text).Append('\n');
-            foreach (System.Windows.Forms.Control k in c.Controls) sb.Append(Texts(k));
+            foreach (Control k in c.Controls) sb.Append(Texts(k));
             return sb.ToString();
         }
 
         /// <summary>O botão dourado de texto dado dentro de c.</summary>
-        public static GoldButton Button(System.Windows.Forms.Control c, string text)
+        public static GoldButton Button(Control c, string text)
         {
-            foreach (System.Windows.Forms.Control k in c.Controls)
+            foreach (Control k in c.Controls)
             {
                 if (k is GoldButton && k.Text == text) return (GoldButton)k;
                 GoldButton b = Button(k, text);

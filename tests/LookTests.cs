@@ -71,8 +71,11 @@ namespace BelbeFen.Tests
                 Ui.Press(Ui.Get<GoldButton>(page, "_rgo"));
                 Assert.Equal("Aceite os Termos de Uso para continuar.", msg.Text);
                 Ui.Get<CheckBox>(page, "_rt").Checked = true;
-                Ui.Press(Ui.Get<GoldButton>(page, "_rgo"));
-                Assert.True(Ui.Pump(delegate { return ru.Bad; }));
+                using (new UiContext())
+                {
+                    Ui.Press(Ui.Get<GoldButton>(page, "_rgo"));
+                    Assert.True(Ui.Pump(delegate { return ru.Bad; }));
+                }
                 Assert.Equal("Este nome de usuário já está em uso.", msg.Text);
                 Assert.Contains("POST api/register", site.Hits);
             }
@@ -82,8 +85,8 @@ namespace BelbeFen.Tests
         public void Terms_link_offers_the_address_when_no_browser_opens()
         {
             string shown = null;
-            Ui.WhenDialog(delegate(Form d) { shown = Ui.Texts(d); Ui.Press(Ui.Button(d, "Confirmar")); });
-            LoginFrame.OpenUrl(LoginFrame.TermsUrl);
+            using (Ui.WhenDialog(null, delegate(Form d) { shown = Ui.Texts(d); Ui.Press(Ui.Button(d, "Confirmar")); }))
+                LoginFrame.OpenUrl(LoginFrame.TermsUrl);
             Assert.Contains("Abra no navegador: " + LoginFrame.TermsUrl, shown);
         }
 
