@@ -8,7 +8,6 @@ namespace BelbeFen
     internal sealed partial class AccountDialog
     {
         private readonly bool _adding;
-        private readonly string _title;
 
         /// <summary>
         /// a null = adicionar (usuário, senha, apelido); rename = só o apelido; senão editar
@@ -18,7 +17,6 @@ namespace BelbeFen
             : base(TitleFor(a, rename), 380, a != null && rename ? 160 : 232)
         {
             _adding = a == null;
-            _title = TitleFor(a, rename);
             _user = new InputBox(L.T("Usuário"), false, 32) { Bounds = new Rectangle(20, Top0, 340, 28) };
             _pass = new InputBox(_adding ? L.T("Senha (guardada cifrada pelo Windows)") : L.T("Nova senha (vazio = manter a guardada)"), true, 64)
             { Bounds = new Rectangle(20, Top0 + 36, 340, 28) };
@@ -79,7 +77,7 @@ namespace BelbeFen
                 return;
             }
             if (_adding && Password.Length == 0 &&
-                !Dialog.Ask(this, _title, L.T("Sem senha guardada: a senha será pedida a cada abertura. Salvar assim mesmo?")))
+                !Dialog.Ask(this, Text, L.T("Sem senha guardada: a senha será pedida a cada abertura. Salvar assim mesmo?")))
                 return;
             DialogResult = DialogResult.OK;
         }
