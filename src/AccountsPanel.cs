@@ -43,8 +43,9 @@ namespace BelbeFen
             head.Paint += delegate(object s, PaintEventArgs e)
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                TextRenderer.DrawText(e.Graphics, L.T("Contas"), new Font("Georgia", 11f, FontStyle.Bold),
-                    new Rectangle(10, 0, 120, head.Height), Theme.Gold, TextFormatFlags.VerticalCenter);
+                using (Font f = new Font("Georgia", 11f, FontStyle.Bold))
+                    TextRenderer.DrawText(e.Graphics, L.T("Contas"), f,
+                        new Rectangle(10, 0, 120, head.Height), Theme.Gold, TextFormatFlags.VerticalCenter);
                 using (Pen p = new Pen(Color.FromArgb(70, 201, 162, 74)))
                     e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1);
             };
@@ -120,11 +121,12 @@ namespace BelbeFen
             if (IsDisposed) return;
             _list.SuspendLayout();
             // Rows are rebuilt from scratch on every change, so each old row is disposed here to
-            // free its handle and context menu. _empty is kept for the next empty list.
+            // free its handle, and its context menu, which the row's Dispose leaves. _empty is kept
+            // for the next empty list.
             var old = new List<Control>();
             foreach (Control c in _list.Controls) if (c != _empty) old.Add(c);
             _list.Controls.Clear();
-            foreach (Control c in old) c.Dispose();
+            foreach (Control c in old) using (c.ContextMenuStrip) c.Dispose();
 
             List<SavedAccount> all = Contas.All();
             if (all.Count == 0) { _list.Controls.Add(_empty); }

@@ -47,6 +47,9 @@ namespace BelbeFen
         [DataMember(Name = "abre_textos")] public OpensTexts OpensTexts { get; set; }
         /// <summary>Diferença entre o relógio do servidor e o do PC, para a contagem não depender do relógio (errado) do PC.</summary>
         public double ClockOffset = double.NaN;
+        // O desserializador não roda o inicializador acima: sem isto ClockOffset viria 0 e o "agora" do servidor nunca valeria.
+        [OnDeserializing]
+        private void AntesDeLer(StreamingContext c) { ClockOffset = double.NaN; }
         public long SecondsToOpen()
         {
             // Only servers in state "agendado" with a positive opening time count down. All others

@@ -754,8 +754,9 @@ namespace BelbeFen
                 {
                     c.Dispose();
                     // conexão do pool morreu antes da resposta: mesma rota,
-                    // conexão nova
-                    if (c.Reused && tent == 0 && !(ex is ClientGoneException))
+                    // conexão nova; um pedido que muda estado e já foi enviado não se repete
+                    if (c.Reused && tent == 0 && !(ex is ClientGoneException) &&
+                        (!sent || method == "GET" || method == "HEAD"))
                     { sent = false; continue; }
                     throw;
                 }

@@ -223,6 +223,39 @@ namespace BelbeFen.Tests
                 }
                 finally { Rede.On = false; LocalProxy.Current = null; mudo.Stop(); }
             }
+
+            // "meia" responde ao primeiro pedido e fecha sem resposta no seguinte: o POST na conexão
+            // reaproveitada não vai de novo numa conexão nova
+            var meia = new TcpListener(IPAddress.Loopback, 0);
+            meia.Start();
+            int pedidos = 0, posts = 0;
+            new Thread(delegate()
+            {
+                try
+                {
+                    while (true)
+                        using (var c = meia.AcceptTcpClient())
+                        {
+                            var buf = new byte[8192];
+                            int n;
+                            while ((n = c.GetStream().Read(buf, 0, buf.Length)) > 0)
+                            {
+                                if (Encoding.ASCII.GetString(buf, 0, n).StartsWith("POST")) posts++;
+                                if (++pedidos > 1) break;
+                                c.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\n{}"), 0, 40);
+                            }
+                        }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                UseChain(SignedChain("{\"versao\":2,\"rotas\":[" + Route("meia", ((IPEndPoint)meia.LocalEndpoint).Port) + "]}"), "meia");
+                Assert.Equal(200, Rede.Buscar(true, "GET", "/a", null, null).Head.Status);
+                Assert.Throws<IOException>(() => Rede.Buscar(true, "POST", "/b", null, new byte[0]));
+                Assert.Equal(1, posts);
+            }
+            finally { meia.Stop(); }
         }
 
         [Fact]

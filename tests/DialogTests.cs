@@ -264,6 +264,10 @@ namespace BelbeFen.Tests
             Assert.True(new ServerInfo { State = "agendado", OpensAt = pc + 50, ServerNow = pc + 100 }.CanPlay);
             Assert.False(new ServerInfo { State = "agendado", OpensAt = pc - 50, ServerNow = pc - 100 }.CanPlay);
             Assert.False(new ServerInfo { State = "manutencao", OpensAt = pc - 5 }.CanPlay);
+            // o mesmo vindo da resposta da API
+            var reply = (ApiReply)typeof(ApiClient).GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[]
+                { "{\"ok\":true,\"servidores\":[{\"estado\":\"agendado\",\"abre_em\":" + (pc + 50) + ",\"agora\":" + (pc + 100) + "}]}" });
+            Assert.True(reply.Servers[0].CanPlay);
         }
     }
 }

@@ -81,7 +81,9 @@ namespace BelbeFen.Tests
                 panel.PerformLayout();
                 Assert.Equal("velha", TopUser(panel));
 
+                List<Control> rows = list.Controls.Cast<Control>().ToList();
                 Contas.Remove("velha");
+                Assert.All(rows, delegate(Control r) { Assert.True(r.IsDisposed); });
                 Contas.Remove("nova");
                 Assert.False(empty.IsDisposed);
                 Assert.Contains(empty, list.Controls.Cast<Control>());
