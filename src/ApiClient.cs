@@ -42,23 +42,23 @@ namespace BelbeFen
         public void ApplyLang()
         {
             try { _cookies.Add(Site, new Cookie("fm_lang", L.Code, "/")); } catch (Exception) { }
-            BelbeFen.Rede.Lang = L.Code;
+            Rede.Lang = L.Code;
             try { InternetSetCookieW(Site.GetLeftPart(UriPartial.Authority) + "/", "fm_lang", L.Code + "; Path=/; Max-Age=31536000"); } catch (Exception) { }
-            try { if (BelbeFen.LocalProxy.Current != null) InternetSetCookieW(BelbeFen.LocalProxy.Current.Origin + "/", "fm_lang", L.Code + "; Path=/; Max-Age=31536000"); } catch (Exception) { }
+            try { if (LocalProxy.Current != null) InternetSetCookieW(LocalProxy.Current.Origin + "/", "fm_lang", L.Code + "; Path=/; Max-Age=31536000"); } catch (Exception) { }
         }
         public Uri Site { get; private set; }
 
         public ApiClient(string site = null)
         {
-            if (string.IsNullOrEmpty(site)) site = BelbeFen.Sh.S("Base");
+            if (string.IsNullOrEmpty(site)) site = Sh.S("Base");
             Site = new Uri(site.EndsWith("/") ? site : site + "/");
             // OR keeps whatever protocols are already enabled and adds TLS 1.2.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             // ApplyLang writes into _cookies, so in both branches it must run after _cookies is
             // assigned.
-            if (BelbeFen.Rede.On)
+            if (Rede.On)
             {
-                var ph = new RotaHandler(BelbeFen.Sh.S("Register"));
+                var ph = new RotaHandler(Sh.S("Register"));
                 _cookies = ph.Cookies;
                 ApplyLang();
                 _http = new HttpClient(ph) { Timeout = TimeSpan.FromSeconds(90) };
@@ -136,7 +136,7 @@ namespace BelbeFen
 
         public async Task<string> Register(string username, string password, string password2, string email, CancellationToken ct = default)
         {
-            var r = await Send(HttpMethod.Post, BelbeFen.Sh.S("Register"), new Dictionary<string, string> {
+            var r = await Send(HttpMethod.Post, Sh.S("Register"), new Dictionary<string, string> {
                 { "username", (username ?? "").Trim() }, { "password", password ?? "" },
                 { "password2", password2 ?? "" }, { "email", (email ?? "").Trim() }, { "terms", "1" }
             }, ct).ConfigureAwait(false);
@@ -149,7 +149,7 @@ namespace BelbeFen
         public async Task<UpdateInfo> CheckUpdate(CancellationToken ct = default)
         {
             // canal HTML5: reescreve o parametro channel da consulta de atualizacao.
-            var uri = new Uri(Site, string.Format(BelbeFen.Sh.S("Upgrade"), Version)
+            var uri = new Uri(Site, string.Format(Sh.S("Upgrade"), Version)
                                     .Replace("channel=nativo", "channel=" + UpdateChannel));
             string body;
             using (var resp = await _http.GetAsync(uri, ct).ConfigureAwait(false))
@@ -217,19 +217,19 @@ namespace BelbeFen
             var login = await LoginStep(username, password, ct, chooser, fixedServer, true).ConfigureAwait(false);
             long chosen = _chosen;
             var tok = login.Ticket;
-            var challenge = await Send(HttpMethod.Get, BelbeFen.Sh.S("Hello"), LangExt.WithLang(new Dictionary<string, string>
+            var challenge = await Send(HttpMethod.Get, Sh.S("Hello"), LangExt.WithLang(new Dictionary<string, string>
             {
-                { "build", ApiClient.Build }
+                { "build", Build }
             }), ct).ConfigureAwait(false);
             if (!challenge.Ok || string.IsNullOrEmpty(challenge.Challenge)) throw new ApiException(L.Server(string.IsNullOrEmpty(challenge.Error) ? "Não foi possível entrar." : challenge.Error));
 
             var playForm = new Dictionary<string, string>
             {
-                { "build", ApiClient.Build }, { "challenge", challenge.Challenge }, { "token", tok }
+                { "build", Build }, { "challenge", challenge.Challenge }, { "token", tok }
             };
             // The server id is sent only when one was picked; otherwise the server decides.
             if (chosen > 0) playForm["servidor"] = chosen.ToString();
-            var play = await Send(HttpMethod.Post, BelbeFen.Sh.S("Play"), LangExt.WithLang(playForm), ct).ConfigureAwait(false);
+            var play = await Send(HttpMethod.Post, Sh.S("Play"), LangExt.WithLang(playForm), ct).ConfigureAwait(false);
             if (!play.Ok || string.IsNullOrEmpty(play.FlashVars) || string.IsNullOrEmpty(play.Csid))
                 throw new ApiException(L.Server(string.IsNullOrEmpty(play.Error) ? "Não foi possível abrir o jogo." : play.Error));
 
@@ -275,7 +275,7 @@ namespace BelbeFen
             if (username.Length > 32 || password.Length > 64) throw new ApiException(L.T("Usuário ou senha inválidos."));
             // valida o servidor antes do login
             if (!await Attest.Verify(_http, Site, ct).ConfigureAwait(false)) throw new ApiException(L.T("Não foi possível validar o servidor NorroDor."));
-            var login = await Send(HttpMethod.Post, BelbeFen.Sh.S("Login"), LangExt.WithLang(new Dictionary<string, string>
+            var login = await Send(HttpMethod.Post, Sh.S("Login"), LangExt.WithLang(new Dictionary<string, string>
             {
                 { "username", username }, { "password", password }, { "client", "android" }
             }), ct).ConfigureAwait(false);
@@ -344,8 +344,8 @@ namespace BelbeFen
         static bool RouteHost(string host)
         {
             // With Rede off, only Site's own host is accepted for the movie.
-            if (!BelbeFen.Rede.On) return false;
-            foreach (var r in BelbeFen.Rede.Todas)
+            if (!Rede.On) return false;
+            foreach (var r in Rede.Todas)
                 if (r.Tls && string.Equals(r.Host, host, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
@@ -357,7 +357,7 @@ namespace BelbeFen
             {
                 // Send turns every failure, cancellation included, into ApiException, so this
                 // reports false instead of throwing.
-                var r = await Send(HttpMethod.Post, BelbeFen.Sh.S("Beat"), new Dictionary<string, string> { { "build", Build }, { "csid", csid } }, ct).ConfigureAwait(false);
+                var r = await Send(HttpMethod.Post, Sh.S("Beat"), new Dictionary<string, string> { { "build", Build }, { "csid", csid } }, ct).ConfigureAwait(false);
                 return r.Ok;
             }
             catch (ApiException) { return false; }
@@ -368,7 +368,7 @@ namespace BelbeFen
         {
             try
             {
-                var r = await Send(HttpMethod.Post, BelbeFen.Sh.S("Bye"), new Dictionary<string, string> { { "build", Build }, { "csid", csid } }, ct).ConfigureAwait(false);
+                var r = await Send(HttpMethod.Post, Sh.S("Bye"), new Dictionary<string, string> { { "build", Build }, { "csid", csid } }, ct).ConfigureAwait(false);
                 return r.Ok;
             }
             catch (ApiException) { return false; }

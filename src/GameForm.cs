@@ -757,7 +757,7 @@ namespace BelbeFen
 
                 string xml;
                 using (System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource(10000))
-                using (System.Net.Http.HttpResponseMessage resp = await t.Api.Http.GetAsync(conf, cts.Token))
+                using (HttpResponseMessage resp = await t.Api.Http.GetAsync(conf, cts.Token))
                 {
                     if (!resp.IsSuccessStatusCode) throw new Exception("config.xml HTTP " + (int)resp.StatusCode);
                     xml = await resp.Content.ReadAsStringAsync();

@@ -447,7 +447,7 @@ namespace BelbeFen
         }
 
         /// <summary>Game zoom and live FPS for the Html5 client.</summary>
-        public Task<double> Zoom(Int32? step) { return _html5 == null ? Task.FromResult(Double.NaN) : _html5.ZoomGame(step); }
+        public Task<double> Zoom(int? step) { return _html5 == null ? Task.FromResult(double.NaN) : _html5.ZoomGame(step); }
         public Task<string> FpsChanged() { return _html5 == null ? Task.FromResult((string)null) : _html5.ApplyFps(_settings.Fps); }
 
         public void Shutdown()

@@ -261,7 +261,7 @@ namespace BelbeFen
 
         // Perfil herdado da pasta antiga por conta: migrado para dentro da raiz dos perfis do
         // ambiente antes do primeiro controlador. A raiz é descoberta por uma sonda.
-        async System.Threading.Tasks.Task PrepareProfile(CoreWebView2Environment env)
+        async Task PrepareProfile(CoreWebView2Environment env)
         {
             string old = ProfileMigration.OldDefaultProfile(null, _profile);
             // With no old folder there is nothing to move, so no probe controller is opened at
@@ -297,7 +297,7 @@ namespace BelbeFen
             // An existing destination means this profile was already migrated or already used, so
             // migration runs at most once per profile.
             if (Directory.Exists(dst)) return;
-            string result = await System.Threading.Tasks.Task.Run(
+            string result = await Task.Run(
                 () => ProfileMigration.Migrate(old, dst, m => Log.Write(m)));
             Log.Write("perfil: " + _profile + " -> " + result);
         }
@@ -402,7 +402,7 @@ namespace BelbeFen
                     // Exactly one retry. Attempt 1 fails, then a 1.5 s wait, then attempt 2 fails
                     // and the exception reaches the caller. A disposed panel stops at once.
                     if (tentativa >= 2 || IsDisposed) throw;
-                    await System.Threading.Tasks.Task.Delay(1500);
+                    await Task.Delay(1500);
                     if (IsDisposed) throw;
                 }
             }

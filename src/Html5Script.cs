@@ -93,8 +93,8 @@ namespace BelbeFen
             double z;
             // The quotes are trimmed because WebView2 returns script results as JSON text. A
             // script null arrives as "null", which fails to parse. !(z > 0) also rejects NaN.
-            if (!double.TryParse((r ?? "").Trim().Trim('"'), System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out z) || !(z > 0) || !(z < 10))
+            if (!double.TryParse((r ?? "").Trim().Trim('"'), NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out z) || !(z > 0) || !(z < 10))
                 return double.NaN;
             return z;
         }

@@ -419,7 +419,7 @@ namespace BelbeFen
                 {
                     Log.Write("contas: " + ex.Message);
                 }
-                Log.Write("login ok: " + session?.ToString());
+                Log.Write("login ok: " + session);
                 // Session is set before Done fires so handlers can read it.
                 Session = session;
                 Done?.Invoke(true);

@@ -33,7 +33,7 @@ namespace BelbeFen
         private Rectangle _plus;
         private GameTab _hoverTab, _hoverClose;
         private bool _hoverPlus;
-        private Object _tipFor;
+        private object _tipFor;
         private Point _downAt;
         private bool _armed;
 
@@ -77,15 +77,15 @@ namespace BelbeFen
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics;
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.DrawImage(Img.Get("navigation_main_backgroud"), new Rectangle(0, 0, Width, 83));
             g.DrawImage(Img.Get("logo64"), new Rectangle(11, 3, 30, 30));
 
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             // Tab and "+" rectangles are rebuilt only here. Mouse hit tests therefore use the
             // layout of the last paint and find nothing before the first one.
             Layout2();
-            using (var f = new System.Drawing.Font("Microsoft YaHei", 9f))
+            using (var f = new Font("Microsoft YaHei", 9f))
             {
                 foreach (var kv in _tabRects)
                 {
@@ -189,10 +189,10 @@ namespace BelbeFen
                 _hoverPlus = plus;
                 Cursor = (over != null || plus) ? Cursors.Hand : Cursors.Default;
                 // The close button gets its own string key, so moving from a tab's body onto its
-                // close button counts as a new target and swaps the tooltip. Object.Equals
+                // close button counts as a new target and swaps the tooltip. object.Equals
                 // compares the strings by value.
-                Object tipKey = plus ? (Object)"+" : (closeOver != null ? (Object)("x" + closeOver.GetHashCode()) : (Object)over);
-                if (!Object.Equals(tipKey, _tipFor))
+                object tipKey = plus ? "+" : (closeOver != null ? "x" + closeOver.GetHashCode() : (object)over);
+                if (!object.Equals(tipKey, _tipFor))
                 {
                     _tipFor = tipKey;
                     Tips.SetToolTip(this, plus

@@ -203,7 +203,7 @@ namespace BelbeFen
                 r.Ips = Ips(rd.Ips);
                 r.IpsReserva = Ips(rd.IpsReserva);
                 // When "api" is omitted, it follows Tls.
-                r.Api = rd.Api != null ? (bool)rd.Api : r.Tls;
+                r.Api = rd.Api ?? r.Tls;
                 novas.Add(r);
             }
             if (novas.Count == 0) return false;
@@ -854,7 +854,7 @@ namespace BelbeFen
             {
                 // Each read asks for at most one buffer's worth, or for what remains of count when
                 // that is smaller.
-                int want = (int)Math.Min((long)buf.Length, count);
+                int want = (int)Math.Min(buf.Length, count);
                 int n = c.Read(buf, 0, want);
                 if (n <= 0) throw new IOException("conexão caiu no meio do arquivo");
                 Put(sink, buf, n);
