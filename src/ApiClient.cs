@@ -216,7 +216,6 @@ namespace BelbeFen
             // copied at once because the next LoginStep resets it.
             var login = await LoginStep(username, password, ct, chooser, fixedServer, true).ConfigureAwait(false);
             long chosen = _chosen;
-            var tok = login.Ticket;
             var challenge = await Send(HttpMethod.Get, Sh.S("Hello"), LangExt.WithLang(new Dictionary<string, string>
             {
                 { "build", Build }
@@ -225,7 +224,7 @@ namespace BelbeFen
 
             var playForm = new Dictionary<string, string>
             {
-                { "build", Build }, { "challenge", challenge.Challenge }, { "token", tok }
+                { "build", Build }, { "challenge", challenge.Challenge }, { "token", login.Ticket }
             };
             // The server id is sent only when one was picked; otherwise the server decides.
             if (chosen > 0) playForm["servidor"] = chosen.ToString();

@@ -548,9 +548,8 @@ namespace BelbeFen
         {
             ContextMenuStrip m = new ContextMenuStrip();
             m.ShowImageMargin = true;
-            foreach (int f in Settings.FpsChoices)
+            foreach (int fps in Settings.FpsChoices)
             {
-                int fps = f;
                 ToolStripMenuItem it = new ToolStripMenuItem(
                     fps == 30 ? L.T("30 FPS (padrão do jogo)") : L.F("{0} FPS (mais fluido, jogo mais rápido)", fps), null,
                     delegate { SetFps(fps); });

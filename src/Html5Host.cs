@@ -70,8 +70,7 @@ namespace BelbeFen
         {
             // Returns the first name in ObsProcs order that has a running process. Each Process
             // object is disposed, and a lookup that throws just moves on to the next name.
-            var procs = ObsProcs;
-            foreach (string n in procs)
+            foreach (string n in ObsProcs)
             {
                 try
                 {
@@ -360,7 +359,7 @@ namespace BelbeFen
             _settings = settings;
             CoreWebView2Environment env = null;
             int tentativa = 1;
-            for (;; tentativa = tentativa + 1)
+            for (;; tentativa++)
             {
                 try
                 {
@@ -555,8 +554,7 @@ namespace BelbeFen
 
         void OnNavigationCompleted(object s, CoreWebView2NavigationCompletedEventArgs e)
         {
-            string src = _core != null ? _core.Source : "";
-            src = src ?? "";
+            string src = (_core != null ? _core.Source : null) ?? "";
             Uri u;
             Uri.TryCreate(src, UriKind.Absolute, out u);
             string path = u != null ? u.AbsolutePath : "";

@@ -149,8 +149,7 @@ namespace BelbeFen
                 TcpClient c;
                 try { c = _l.AcceptTcpClient(); }
                 catch (Exception) { if (_stop) break; Thread.Sleep(100); continue; }
-                TcpClient cc = c;
-                new Thread(() => Serve(cc)) { IsBackground = true, Name = "fm-proxy-c" }.Start();
+                new Thread(() => Serve(c)) { IsBackground = true, Name = "fm-proxy-c" }.Start();
             }
         }
 

@@ -485,9 +485,8 @@ namespace BelbeFen
             ttl = 5 * 60; how = "";
             const int tmo = 5000;
             var tasks = new List<Task<Tuple<string[], int, string>>>();
-            foreach (DohSrv srv in srvs)
+            foreach (DohSrv s in srvs)
             {
-                DohSrv s = srv;
                 tasks.Add(Task.Run(delegate
                 {
                     try
@@ -509,11 +508,10 @@ namespace BelbeFen
                 // gets the remaining 3 s.
                 int falta = (int)Math.Max(0, espera - Tick());
                 if (falta == 0) break;
-                int i;
                 Task<Tuple<string[], int, string>>[] na = tasks.ToArray();
                 // na is a snapshot in the same order as tasks, so the index it returns also points
                 // into tasks.
-                i = Task.WaitAny(na, falta);
+                int i = Task.WaitAny(na, falta);
                 if (i < 0) break;
                 Tuple<string[], int, string> res = tasks[i].Result;
                 if (res.Item1 != null && res.Item1.Length > 0)
@@ -952,7 +950,6 @@ namespace BelbeFen
                     // A non-GET/HEAD request that already went out is not sent to another route
                     // unless repetePost allows it.
                     if (!idempotente && sent) break;
-                    continue;
                 }
             }
             // If the later routes only threw, the last edge 5xx that was received is returned
