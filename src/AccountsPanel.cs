@@ -46,7 +46,7 @@ namespace BelbeFen
                 using (Font f = new Font("Georgia", 11f, FontStyle.Bold))
                     TextRenderer.DrawText(e.Graphics, L.T("Contas"), f,
                         new Rectangle(10, 0, 120, head.Height), Theme.Gold, TextFormatFlags.VerticalCenter);
-                using (Pen p = new Pen(Color.FromArgb(70, 201, 162, 74)))
+                using (Pen p = new Pen(Color.FromArgb(70, Theme.Gold)))
                     e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1);
             };
             ArrowButton head_hide = new ArrowButton(true) { Location = new Point(176, 6) };
@@ -282,7 +282,7 @@ namespace BelbeFen
             using (SolidBrush back = new SolidBrush(_hover ? Color.FromArgb(58, 58, 58) : Color.FromArgb(38, 38, 38)))
                 g.FillPath(back, path);
             if (open) using (GraphicsPath path = Theme.Round(r, 6))
-            using (Pen border = new Pen(Color.FromArgb(140, 201, 162, 74))) g.DrawPath(border, path);
+            using (Pen border = new Pen(Color.FromArgb(140, Theme.Gold))) g.DrawPath(border, path);
 
             // logo
             Rectangle ic = new Rectangle(r.X + 8, r.Y + 10, 20, 20);
@@ -340,7 +340,7 @@ namespace BelbeFen
             {
                 using (SolidBrush fill = new SolidBrush(_hover ? Color.FromArgb(63, 63, 63) : Color.FromArgb(36, 36, 36)))
                     g.FillPath(fill, path);
-                using (Pen pen = new Pen(_hover ? Color.FromArgb(201, 162, 74) : Color.FromArgb(80, 80, 80)))
+                using (Pen pen = new Pen(_hover ? Theme.Gold : Color.FromArgb(80, 80, 80)))
                     g.DrawPath(pen, path);
             }
             using (Font f = new Font("Arial", 9.5f, FontStyle.Bold))

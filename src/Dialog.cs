@@ -62,7 +62,7 @@ namespace BelbeFen
             using (Font f = new Font("Georgia", 11f, FontStyle.Bold))
                 TextRenderer.DrawText(g, Text, f, new Rectangle(16, 0, ClientSize.Width - 32, 40), Theme.Gold,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
-            using (Pen p = new Pen(Color.FromArgb(60, 201, 162, 74))) g.DrawLine(p, 16, 40, ClientSize.Width - 17, 40);
+            using (Pen p = new Pen(Color.FromArgb(60, Theme.Gold))) g.DrawLine(p, 16, 40, ClientSize.Width - 17, 40);
             using (Pen p = new Pen(Theme.GoldDark)) g.DrawRectangle(p, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
         }
 

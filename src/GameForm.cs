@@ -172,7 +172,7 @@ namespace BelbeFen
 
             // Tamanho padrão para caber o jogo (1000×600) no tamanho salvo, mais o painel de contas
             // quando visível; nunca maior que a tela.
-            MinimumSize = new Size(1008, 647);   // faixa + borda de 4
+            MinimumSize = new Size(1000 + Edge * 2, 600 + BarH + Edge * 2);   // faixa + borda de 4
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
             Size def = new Size(Math.Max(1000, settings.Width) + (settings.PainelContas ? AccountsPanel.PanelW : 0) + Edge * 2, Math.Max(600, settings.Height) + BarH + Edge * 2);
             if (def.Width > wa.Width || def.Height > wa.Height)
@@ -581,13 +581,13 @@ namespace BelbeFen
                 // as abas ganham espaço.
                 int n = Math.Max(1, _tabs.Count);
                 _zoomBtn.Compact = false;
-                int dentro = _bar.Width - (158 + 80 + _fpsBtn.Width + 8 + _zoomBtn.Width + 8 + pw) - _bar.TabsLeft - 40;
+                int dentro = _bar.Width - (NaviBar.ButtonsW + _fpsBtn.Width + 8 + _zoomBtn.Width + 8 + pw) - _bar.TabsLeft - 40;
                 _zoomBtn.Compact = dentro < n * 100 + 32;
                 _zoomBtn.Location = new Point(left - 8 - _zoomBtn.Width, 7);
                 left = _zoomBtn.Left;
             }
             if (_pill != null) _pill.Location = new Point(left - 8 - _pill.Width, 7);
-            _bar.RightReserve = (158 + 80) + _fpsBtn.Width + 8 + (_zoomBtn != null ? _zoomBtn.Width + 8 : 0) + (_pill != null ? _pill.Width + 8 : 0);
+            _bar.RightReserve = NaviBar.ButtonsW + _fpsBtn.Width + 8 + (_zoomBtn != null ? _zoomBtn.Width + 8 : 0) + (_pill != null ? _pill.Width + 8 : 0);
             _bar.Invalidate();
         }
 
@@ -829,7 +829,7 @@ namespace BelbeFen
         private void BossKey()
         {
             Dialog.Info(this, L.T("Dica"), L.T("Clique F9 para ocultar a tela atual, clique novamente para exibi-la."));
-            if (Native.RegisterHotKey(Handle, BossHotkeyId, 0, 0x78))
+            if (Native.RegisterHotKey(Handle, BossHotkeyId, 0, (uint)Keys.F9))
             {
                 _bossHidden = true;
                 Hide();
@@ -843,7 +843,7 @@ namespace BelbeFen
 
         private void About()
         {
-            Dialog.Info(this, L.T("Sobre"), "NorroDor 3.3.9\n" + L.T("Motor do jogo (WebView2): ") +
+            Dialog.Info(this, L.T("Sobre"), "NorroDor " + ApiClient.Version + "\n" + L.T("Motor do jogo (WebView2): ") +
                 (Html5Host.RuntimeVersion() ?? L.T("não instalado")) + L.T(" · GPU: ") + Gpu.Current() +
                 (_settings.FpsLivre ? L.T(" · FPS livre") : "") + "\n" +
                 L.T("Qualidade: ") + _settings.Quality + " · FPS: " + _settings.Fps + "\n" +

@@ -290,7 +290,7 @@ namespace BelbeFen
             };
             _lostText = new System.Windows.Forms.Label
             {
-                ForeColor = Color.FromArgb(0xe6, 0xe1, 0xcd), BackColor = Color.Transparent,
+                ForeColor = Theme.Text, BackColor = Color.Transparent,
                 Font = new Font("Microsoft YaHei UI", 10f), AutoSize = false,
                 TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(15, 48, 400, 60)
             };

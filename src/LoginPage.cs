@@ -497,7 +497,7 @@ namespace BelbeFen
                     g.FillRectangle(pg, b);
                 }
             }
-            using (Pen p = new Pen(Color.FromArgb(46, 201, 162, 74))) g.DrawLine(p, 0, S(43), b.Width, S(43));
+            using (Pen p = new Pen(Color.FromArgb(46, Theme.Gold))) g.DrawLine(p, 0, S(43), b.Width, S(43));
 
             // Titel mit Logo, mittig.
             using (Font f = new Font("Georgia", S(20), FontStyle.Bold, GraphicsUnit.Pixel))
@@ -568,7 +568,7 @@ namespace BelbeFen
                 Color.Transparent, Color.Transparent, 0f))
             {
                 // The separator fades from transparent at both ends to GoldDark in the middle.
-                anim.InterpolationColors = new ColorBlend { Colors = new[] { Color.FromArgb(0, 201, 162, 74), Theme.GoldDark, Color.FromArgb(0, 201, 162, 74) }, Positions = new[] { 0f, 0.5f, 1f } };
+                anim.InterpolationColors = new ColorBlend { Colors = new[] { Color.FromArgb(0, Theme.Gold), Theme.GoldDark, Color.FromArgb(0, Theme.Gold) }, Positions = new[] { 0f, 0.5f, 1f } };
                 g.FillRectangle(anim, sep);
             }
         }

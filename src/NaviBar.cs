@@ -71,7 +71,7 @@ namespace BelbeFen
             }
             // The "+" is laid out only while fewer than four tabs are open. Rectangle.Empty
             // contains no point, so every _plus hit test then fails too.
-            _plus = n < 4 ? new Rectangle(x + 4, 11, 24, 24) : Rectangle.Empty;
+            _plus = n < GameForm.MaxTabs ? new Rectangle(x + 4, 11, 24, 24) : Rectangle.Empty;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -127,7 +127,7 @@ namespace BelbeFen
                     {
                         g.FillPath(brush, gp);
                         using (var pen = new Pen(_hoverPlus
-                            ? Color.FromArgb(201, 162, 74) : Color.FromArgb(80, 80, 80)))
+                            ? Theme.Gold : Color.FromArgb(80, 80, 80)))
                             g.DrawPath(pen, gp);
                     }
                     using (var pen = new Pen(_hoverPlus
