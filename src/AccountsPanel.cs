@@ -49,10 +49,10 @@ namespace BelbeFen
                 using (Pen p = new Pen(Color.FromArgb(70, Theme.Gold)))
                     e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1);
             };
-            ArrowButton head_hide = new ArrowButton(true) { Location = new Point(176, 6) };
-            head_hide.Click += delegate { if (HideRequested != null) HideRequested(); };
-            _tips.SetToolTip(head_hide, L.T("Esconder o painel de contas"));
-            head.Controls.Add(head_hide);
+            ArrowButton hide = new ArrowButton(true) { Location = new Point(176, 6) };
+            hide.Click += delegate { if (HideRequested != null) HideRequested(); };
+            _tips.SetToolTip(hide, L.T("Esconder o painel de contas"));
+            head.Controls.Add(hide);
 
             // Rodapé: ouro + fino
             Panel foot = new Panel { Dock = DockStyle.Bottom, Height = 70, BackColor = Color.FromArgb(30, 30, 30) };
@@ -151,9 +151,9 @@ namespace BelbeFen
             Func<string, bool> f = IsOpen;
             return f != null && f(user);
         }
-        internal Font F { get { return _font; } }
-        internal Font FB { get { return _fontB; } }
-        internal Font FS { get { return _small; } }
+        internal Font TextFont { get { return _font; } }
+        internal Font BoldFont { get { return _fontB; } }
+        internal Font SmallFont { get { return _small; } }
         internal ToolTip Tips { get { return _tips; } }
 
         internal void OpenAccount(SavedAccount a) { if (OpenRequested != null) OpenRequested(a); }
@@ -295,12 +295,12 @@ namespace BelbeFen
             // Text width leaves 36 px for the logo column and 16 px on the right for the green dot
             // drawn at r.Right-14.
             int availableW = r.Width - 36 - 16;
-            TextRenderer.DrawText(g, _a.Display, _owner.FB, new Rectangle(tx, r.Y + 4, availableW, 18),
+            TextRenderer.DrawText(g, _a.Display, _owner.BoldFont, new Rectangle(tx, r.Y + 4, availableW, 18),
                 open ? Color.White : Color.FromArgb(215, 215, 215), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             string status = (_a.ServerLabel.Length > 0 ? _a.ServerLabel : L.T("escolher servidor"))
                 + (_a.Character.Length > 0 ? " · " + _a.Character : "")
                 + (_a.HasPassword ? "" : " · " + L.T("sem senha"));
-            TextRenderer.DrawText(g, status, _owner.FS, new Rectangle(tx, r.Y + 22, availableW, 16),
+            TextRenderer.DrawText(g, status, _owner.SmallFont, new Rectangle(tx, r.Y + 22, availableW, 16),
                 Color.FromArgb(150, 150, 150), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
             // bolinha verde: logada

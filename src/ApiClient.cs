@@ -241,7 +241,7 @@ namespace BelbeFen
                 movie = new Uri(Site, L.Tr ? "tr/Loading.swf" : "Loading.swf");
             // The server Play reports wins over the local choice.
             long server = play.Server > 0 ? play.Server : chosen;
-            long online = -1; string platform = "", character = "";
+            long online = -1; string label = "", character = "";
             if (login.Servers != null && login.Servers.Count > 0)
             {
                 // A one-entry list matches whatever its id. With no match, online stays -1 and the
@@ -249,11 +249,11 @@ namespace BelbeFen
                 long want = server > 0 ? server : login.Server;
                 foreach (var info in login.Servers)
                     if (info != null && (info.Id == want || login.Servers.Count == 1))
-                    { online = info.Online; platform = info.Label ?? ""; character = info.Character ?? ""; break; }
+                    { online = info.Online; label = info.Label ?? ""; character = info.Character ?? ""; break; }
             }
             return new GameSession
             {
-                Online = online, ServerLabel = platform, Character = character,
+                Online = online, ServerLabel = label, Character = character,
                 Username = string.IsNullOrEmpty(login.Username) ? username : login.Username,
                 Csid = play.Csid, Movie = movie.AbsoluteUri,
                 BaseUrl = new Uri(movie, "./").AbsoluteUri, // dir do movie
@@ -317,14 +317,14 @@ namespace BelbeFen
             // FlashVars stay empty.
             var login = await LoginStep(username, password, ct, chooser, fixedServer, false, preferred, forceAsk).ConfigureAwait(false);
             long chosen = _chosen;
-            long online = -1; string platform = "", character = "";
+            long online = -1; string label = "", character = "";
             if (login.Servers != null && login.Servers.Count > 0)
             {
                 long want = chosen > 0 ? chosen : login.Server;
                 foreach (var info in login.Servers)
                     if (info != null && (info.Id == want || login.Servers.Count == 1))
                     {
-                        online = info.Online; platform = info.Label ?? ""; character = info.Character ?? "";
+                        online = info.Online; label = info.Label ?? ""; character = info.Character ?? "";
                         // With no explicit choice, Server takes the id of the matched entry.
                         if (chosen <= 0) chosen = info.Id;
                         break;
@@ -332,7 +332,7 @@ namespace BelbeFen
             }
             return new GameSession
             {
-                Html5 = true, Online = online, ServerLabel = platform, Character = character,
+                Html5 = true, Online = online, ServerLabel = label, Character = character,
                 Username = string.IsNullOrEmpty(login.Username) ? username : login.Username,
                 Csid = "", Movie = "", BaseUrl = "", FlashVars = "",
                 Password = password, Server = chosen

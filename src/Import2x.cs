@@ -41,7 +41,7 @@ namespace BelbeFen
                 if (entries == null || entries.Count == 0 || string.IsNullOrEmpty(entries[0].Username)) return;
 
                 var e = entries[0];
-                var user = B64(e.Username);
+                var user = UnB64(e.Username);
                 // Usernames longer than 32 characters and passwords longer than 64 are dropped
                 // rather than cut short.
                 if (user.Length == 0 || user.Length > 32) return;
@@ -49,9 +49,9 @@ namespace BelbeFen
                 settings.LastUser = user;
                 settings.RememberUser = true;
                 // Remember holds base64 text that must decode to exactly "true".
-                if (B64(e.Remember) == "true" && !string.IsNullOrEmpty(e.Pwd))
+                if (UnB64(e.Remember) == "true" && !string.IsNullOrEmpty(e.Pwd))
                 {
-                    var pwd = B64(e.Pwd);
+                    var pwd = UnB64(e.Pwd);
                     if (pwd.Length > 0 && pwd.Length <= 64)
                     {
                         settings.RememberPassword = true;
@@ -69,7 +69,7 @@ namespace BelbeFen
             }
         }
 
-        private static string B64(string s)
+        private static string UnB64(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             // Invalid base64 gives "", which the callers treat as an absent field.

@@ -25,7 +25,7 @@ namespace BelbeFen
     {
         public static LocalProxy Current;
 
-        private readonly TcpListener _l;
+        private readonly TcpListener _listener;
         private volatile bool _stop;
         public readonly int Port;
 
@@ -33,9 +33,7 @@ namespace BelbeFen
         private long _bytes;
         private long _fails;
 
-        private Dictionary<string, string> _sockIp = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        private LocalProxy(TcpListener l, int port) { _l = l; Port = port; }
+        private LocalProxy(TcpListener l, int port) { _listener = l; Port = port; }
 
         public string Origin { get { return "http://127.0.0.1:" + Port; } }
 
@@ -147,7 +145,7 @@ namespace BelbeFen
         {
             while (!_stop) {
                 TcpClient c;
-                try { c = _l.AcceptTcpClient(); }
+                try { c = _listener.AcceptTcpClient(); }
                 catch (Exception) { if (_stop) break; Thread.Sleep(100); continue; }
                 new Thread(() => Serve(c)) { IsBackground = true, Name = "fm-proxy-c" }.Start();
             }
@@ -528,7 +526,7 @@ namespace BelbeFen
         {
             StringBuilder b = new StringBuilder();
             b.Append("HTTP/1.1 ").Append(h.Status).Append(' ').Append(string.IsNullOrEmpty(h.Reason) ? "OK" : h.Reason).Append("\r\n");
-            foreach (KeyValuePair<string, string> kv in h.H) {
+            foreach (KeyValuePair<string, string> kv in h.Headers) {
                 // Length and transfer headers from the route are dropped because this proxy writes
                 // its own.
                 if (RespSkip.Contains(kv.Key)) continue;
@@ -554,7 +552,7 @@ namespace BelbeFen
             // _stop is set before the listener stops, so the resulting accept exception is read as
             // shutdown.
             _stop = true;
-            try { _l.Stop(); } catch (Exception) { }
+            try { _listener.Stop(); } catch (Exception) { }
         }
     }
 
@@ -620,14 +618,14 @@ namespace BelbeFen
     {
         public int Status;
         public string Reason = "";
-        public readonly List<KeyValuePair<string, string>> H = new List<KeyValuePair<string, string>>();
+        public readonly List<KeyValuePair<string, string>> Headers = new List<KeyValuePair<string, string>>();
         public long Length = -1; // -1 = sem Content-Length
         public bool Chunked;
         public bool Close;
 
         public string Get(string name)
         {
-            foreach (KeyValuePair<string, string> kv in H)
+            foreach (KeyValuePair<string, string> kv in Headers)
                 if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) return kv.Value;
             return null;
         }
@@ -645,7 +643,7 @@ namespace BelbeFen
     public sealed class HttpConn : IDisposable
     {
         public readonly TcpClient Tcp;
-        public readonly Stream S;
+        public readonly Stream Stream;
         public string Ip = "";
         private readonly byte[] _buf = new byte[32768];
         private int _pos, _len;
@@ -653,12 +651,12 @@ namespace BelbeFen
         public bool Reused;
         public long IdleSince;
 
-        public HttpConn(TcpClient tcp, Stream s) { Tcp = tcp; S = s; }
+        public HttpConn(TcpClient tcp, Stream s) { Tcp = tcp; Stream = s; }
 
         public void SetTimeout(int ms)
         {
             try { Tcp.ReceiveTimeout = ms; Tcp.SendTimeout = ms; } catch (Exception) { }
-            try { S.ReadTimeout = ms; S.WriteTimeout = ms; } catch (Exception) { }
+            try { Stream.ReadTimeout = ms; Stream.WriteTimeout = ms; } catch (Exception) { }
         }
 
         public bool HasBuffered { get { return _pos < _len; } }
@@ -668,7 +666,7 @@ namespace BelbeFen
             // Resetting first means a failed read leaves no stale bytes. A negative count is
             // stored as 0.
             _pos = 0; _len = 0;
-            int c = S.Read(_buf, 0, _buf.Length);
+            int c = Stream.Read(_buf, 0, _buf.Length);
             _len = Math.Max(0, c);
             return c;
         }
@@ -704,14 +702,14 @@ namespace BelbeFen
                 _pos += n;
                 return n;
             }
-            return S.Read(d, o, c);
+            return Stream.Read(d, o, c);
         }
 
-        public void Write(byte[] d, int o, int c) { S.Write(d, o, c); }
+        public void Write(byte[] d, int o, int c) { Stream.Write(d, o, c); }
 
         public void Dispose()
         {
-            try { S.Dispose(); } catch (Exception) { }
+            try { Stream.Dispose(); } catch (Exception) { }
             try { Tcp.Close(); } catch (Exception) { }
         }
     }

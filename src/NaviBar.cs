@@ -51,7 +51,7 @@ namespace BelbeFen
             return new Rectangle(r.Right - 24, r.Y + 7, 16, 16);
         }
 
-        private void Layout2()
+        private void LayoutTabs()
         {
             _tabRects.Clear();
             int n = Tabs == null ? 0 : Tabs.Count;
@@ -84,7 +84,7 @@ namespace BelbeFen
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Tab and "+" rectangles are rebuilt only here. Mouse hit tests therefore use the
             // layout of the last paint and find nothing before the first one.
-            Layout2();
+            LayoutTabs();
             using (var f = new Font("Microsoft YaHei", 9f))
             {
                 foreach (var kv in _tabRects)

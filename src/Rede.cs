@@ -418,7 +418,7 @@ namespace BelbeFen
             IPAddress literal;
             // An IP literal skips both the cache and DoH.
             if (IPAddress.TryParse(host, out literal)) return new[] { literal.ToString() };
-            object host_lock;
+            object hostLock;
             lock (DnsGate)                                // cache
             {
                 DnsEntry e;
@@ -429,10 +429,10 @@ namespace BelbeFen
             lock (DnsGate)                                // uma trava por host
             {
                 // Per-host lock objects are never removed and last for the life of the process.
-                if (!DnsLocks.TryGetValue(host, out host_lock))
-                    DnsLocks[host] = host_lock = new object();
+                if (!DnsLocks.TryGetValue(host, out hostLock))
+                    DnsLocks[host] = hostLock = new object();
             }
-            lock (host_lock)
+            lock (hostLock)
             {
                 lock (DnsGate)                            // quem travou esperando
                 {
@@ -742,7 +742,7 @@ namespace BelbeFen
                     byte[] head = Encoding.UTF8.GetBytes(sb.ToString());
                     c.Write(head, 0, head.Length);
                     if (body != null && body.Length > 0) c.Write(body, 0, body.Length);
-                    c.S.Flush();
+                    c.Stream.Flush();
                     sent = true;
                     RespHead resp = ReadHead(c);
                     conn = c;
@@ -782,7 +782,7 @@ namespace BelbeFen
                     if (line == null) throw new IOException("cabeçalho cortado");
                     if (line.Length == 0) break;
                     int p = line.IndexOf(':');
-                    if (p > 0) h.H.Add(new KeyValuePair<string, string>(line.Substring(0, p).Trim(), line.Substring(p + 1).Trim()));
+                    if (p > 0) h.Headers.Add(new KeyValuePair<string, string>(line.Substring(0, p).Trim(), line.Substring(p + 1).Trim()));
                 }
                 // An interim 100 response is discarded and the next status line is read.
                 if (status != 100) break;
@@ -904,7 +904,7 @@ namespace BelbeFen
             List<Rota> ordem = Ordem(api);
             if (ordem.Count == 0) throw new IOException("nenhuma rota");
             Exception ultimo = null;
-            Resposta naipeFalha = null;
+            Resposta respostaFalha = null;
             bool idempotente = method == "GET" || method == "HEAD" || repetePost;
             // sempre pede gzip, no lugar do Accept-Encoding de quem chamou
             var h = new List<KeyValuePair<string, string>>();
@@ -935,7 +935,7 @@ namespace BelbeFen
                     // returned as is, even when it is a 5xx.
                     if (FalhaDeRota(head.Status) && i < ordem.Count - 1)
                     {
-                        naipeFalha = resp;
+                        respostaFalha = resp;
                         Falha(r, "HTTP " + head.Status + " em " + Short(pathQ));
                         continue;
                     }
@@ -954,7 +954,7 @@ namespace BelbeFen
             }
             // If the later routes only threw, the last edge 5xx that was received is returned
             // instead of an exception.
-            if (naipeFalha != null) return naipeFalha;
+            if (respostaFalha != null) return respostaFalha;
             throw new IOException("nenhuma rota respondeu: " + Msg(ultimo), ultimo);
         }
 

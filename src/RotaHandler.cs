@@ -65,7 +65,7 @@ namespace BelbeFen
                 RequestMessage = request,
                 Content = new ByteArrayContent(r.Body)
             };
-            foreach (var h in r.Head.H)
+            foreach (var h in r.Head.Headers)
             {
                 // o corpo já chega descompactado e com o tamanho próprio
                 if (h.Key.Equals("Content-Encoding", StringComparison.OrdinalIgnoreCase)
