@@ -42,7 +42,7 @@ namespace BelbeFen
         static readonly object Gate = new object();
         static List<SavedAccount> _cache;
 
-        /// <summary>%APPDATA%\ForjaGarralia\contas.txt</summary>
+        /// <summary>%APPDATA%\NorroDor\contas.txt</summary>
         static string DefaultPath
         {
             get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorroDor", "contas.txt"); }

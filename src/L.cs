@@ -122,7 +122,7 @@ namespace BelbeFen
             { "Não foi possível entrar.", "Giriş yapılamadı." },
             { "Não foi possível abrir o jogo.", "Oyun açılamadı." },
 
-            /* abinha do icone (E) */
+            /* abinha do icone */
             { "Sair", "Çıkış" },
             { "Maximizar", "Büyüt" },
             { "Minimizar", "Küçült" },
@@ -200,7 +200,7 @@ namespace BelbeFen
             { "FPS (quadros por segundo). 25 = padrão do jogo. Acima de 25 a imagem fica mais fluida e o jogo também fica mais rápido.", "FPS (saniyedeki kare). 25 = oyunun varsayılanı. 25'in üstünde görüntü daha akıcı olur ve oyun da hızlanır." },
             { "O jogo neste servidor ainda não aceita a troca de FPS. A sua escolha ficou salva e vale assim que o cliente for atualizado.", "Bu sunucudaki oyun henüz FPS değişikliğini desteklemiyor. Seçiminiz kaydedildi ve istemci güncellenince geçerli olacak." },
 
-            /* barrinha de online (F) */
+            /* barrinha de online */
             { "{0} jogadores", "{0} oyuncu" },
             { "offline", "çevrimdışı" },
             { "Esconder a barra", "Çubuğu gizle" },
@@ -461,7 +461,7 @@ namespace BelbeFen
             { "FPS (quadros por segundo). 25 = padrão do jogo. Acima de 25 a imagem fica mais fluida e o jogo também fica mais rápido.", "FPS (frames per second). 25 = game default. Above 25 the picture is smoother and the game also runs faster." },
             { "O jogo neste servidor ainda não aceita a troca de FPS. A sua escolha ficou salva e vale assim que o cliente for atualizado.", "The game on this server does not accept FPS changes yet. Your choice was saved and applies as soon as the client is updated." },
 
-            /* online bar (F) */
+            /* online bar */
             { "{0} jogadores", "{0} players" },
             { "offline", "offline" },
             { "Esconder a barra", "Hide the bar" },
@@ -722,7 +722,7 @@ namespace BelbeFen
             { "FPS (quadros por segundo). 25 = padrão do jogo. Acima de 25 a imagem fica mais fluida e o jogo também fica mais rápido.", "FPS (fotogramas por segundo). 25 = predeterminado del juego. Por encima de 25 la imagen es más fluida y el juego también va más rápido." },
             { "O jogo neste servidor ainda não aceita a troca de FPS. A sua escolha ficou salva e vale assim que o cliente for atualizado.", "El juego en este servidor todavía no acepta el cambio de FPS. Tu elección quedó guardada y se aplicará cuando se actualice el cliente." },
 
-            /* barrita de online (F) */
+            /* barrita de online */
             { "{0} jogadores", "{0} jugadores" },
             { "offline", "sin conexión" },
             { "Esconder a barra", "Ocultar la barra" },

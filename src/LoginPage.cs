@@ -9,8 +9,8 @@ using System.Windows.Forms;
 namespace BelbeFen
 {
     /// <summary>
-    /// Login-/Registrieroberfläche mit eigenem grafischen Rahmen:
-    /// links "Konto anlegen", rechts "Einloggen".
+    /// Tela de login/cadastro com moldura gráfica própria:
+    /// à esquerda "Cadastrar", à direita "Entrar".
     /// </summary>
     internal sealed class LoginPage : Form
     {
@@ -21,12 +21,12 @@ namespace BelbeFen
         private readonly ApiClient _api;
         private readonly float _s;
 
-        // Registrieren links
+        // Cadastro à esquerda
         private readonly InputBox _ru, _rp, _rp2, _re;
         private readonly CheckBox _rt;
         private readonly GoldButton _rgo;
 
-        // Anmelden rechts
+        // Login à direita
         private readonly InputBox _user, _pass;
         private readonly CheckBox _rem;
         private readonly GoldButton _go;
@@ -37,14 +37,14 @@ namespace BelbeFen
         private readonly Label _rmsg, _msg;
 
         // Layout
-        private Rectangle _left;    // Konto anlegen
-        private Rectangle _right;   // Einloggen
+        private Rectangle _left;    // Cadastrar
+        private Rectangle _right;   // Entrar
         private bool _busy;
 
-        /// <summary>Die angemeldete Spiel-Sitzung.</summary>
+        /// <summary>A sessão de jogo aberta pelo login.</summary>
         public GameSession Session { get; private set; }
 
-        /// <summary>Erfolgreich angemeldet (true) oder beendet (false).</summary>
+        /// <summary>Login feito (true) ou tela fechada (false).</summary>
         public event Action<bool> Done;
         public event Action DragFrame, MinimizeFrame;
 
@@ -54,7 +54,7 @@ namespace BelbeFen
             _api = api;
             _s = scale;
 
-            FormBorderStyle = FormBorderStyle.None;       // eigener grafischer Rahmen
+            FormBorderStyle = FormBorderStyle.None;       // moldura gráfica própria
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             AutoScaleMode = AutoScaleMode.None;
@@ -77,7 +77,7 @@ namespace BelbeFen
             _left = new Rectangle(S(10), S(51), panelW, S(364) - S(51) - S(9));
             _right = new Rectangle(S(609) - S(10) - panelW, S(51), panelW, _left.Height);
 
-            // Linkes Panel: Registrieren.
+            // Painel esquerdo: cadastro.
             int lx = _left.X + S(13), lw = _left.Width - S(26);
             int y = _left.Y + S(44);
             _ru = Input(L.T("Usuário (3 a 16: letras, números, _)"), false, 16, lx, y, lw);
@@ -92,7 +92,7 @@ namespace BelbeFen
             _rgo.Pressed += (s, e) => DoRegister();
             _rmsg = Msg(lx - S(6), y + S(34), lw + S(12));
 
-            // Rechtes Panel: Einloggen.
+            // Painel direito: login.
             int rx = _right.X + S(13), rw = _right.Width - S(26);
             y = _right.Y + S(44);
             _user = Input(L.T("Usuário"), false, 32, rx, y, rw);
@@ -104,7 +104,7 @@ namespace BelbeFen
             _go.Bounds = new Rectangle(rx, y, rw, S(30));
             _go.Pressed += (s, e) => DoLogin();
 
-            // Sprach-Buttons direkt unter Einloggen.
+            // Botões de idioma logo abaixo de Entrar.
             int gap4 = S(4);
             // Four buttons with three gaps. At scale 1, rw = 261 and cw4 = (261 - 12) / 4 = 62.
             int cw4 = (rw - 3 * gap4) / 4;
@@ -136,7 +136,7 @@ namespace BelbeFen
                 TextAlign = ContentAlignment.MiddleCenter,
                 Bounds = new Rectangle(_right.X + S(8), _right.Y + S(236), _right.Width - S(16), S(30)),
             };
-            // Untere Infozeilen vor dem unteren Kartenrand.
+            // Linhas de informação acima da borda de baixo do painel.
             Label info = new Label
             {
                 Text = L.T("Servidor de fãs gratuito e sem fins comerciais."),
@@ -167,12 +167,12 @@ namespace BelbeFen
             // '??' binds tighter than '?:', so a null LastUser with RememberUser set gives an
             // empty field.
             _user.Text = settings.RememberUser ? settings.LastUser ?? "" : "";
-            // Gespeichertes Passwort entschlüsselt vorbelegen.
+            // Preenche a senha guardada, já decifrada.
             if (settings.RememberPassword) _pass.Text = SavedSecret.Unprotect(settings.SavedPassword);
 
             if (!string.IsNullOrEmpty(message)) Say(_msg, message, false);
 
-            // Enter in allen Feldern startet die jeweilige Aktion.
+            // Enter em qualquer campo dispara a ação do seu painel.
             InputBox[] login = { _user, _pass };
             InputBox[] reg = { _ru, _rp, _rp2, _re };
             // SuppressKeyPress keeps the Enter key from reaching the text box after it has started
@@ -219,7 +219,7 @@ namespace BelbeFen
             _settings.Save();
             _api.ApplyLang();
             SetLangLook();
-            // Texte aller Steuerelemente erneuern.
+            // Renova os textos de todos os controles.
             _ru.Placeholder = L.T("Usuário (3 a 16: letras, números, _)");
             _rp.Placeholder = L.T("Senha (mínimo 6 caracteres)");
             _rp2.Placeholder = L.T("Confirmar senha");
@@ -249,7 +249,7 @@ namespace BelbeFen
             await UpdateDialog.Offer(this, _api, false);
         }
 
-        /// <summary>Fokus auf das erste leere Feld, sonst auf Einloggen.</summary>
+        /// <summary>Foco no primeiro campo vazio, senão em Entrar.</summary>
         public void FocusStart()
         {
             Activate();
@@ -364,7 +364,7 @@ namespace BelbeFen
             }
         }
 
-        /// <summary>6–32 Zeichen, kein '|', keine Steuerzeichen, nur Latin-1.</summary>
+        /// <summary>6–32 caracteres, sem '|', sem caracteres de controle, só Latin-1.</summary>
         private static bool PassOk(string p)
         {
             if (p.Length < 6 || p.Length > 32) return false;
@@ -378,7 +378,7 @@ namespace BelbeFen
             return true;
         }
 
-        /// <summary>Einloggen und Spiel-Sitzung öffnen; der Login schließt danach.</summary>
+        /// <summary>Entra e abre a sessão de jogo; o login fecha depois.</summary>
         private async Task Open(string u, string p, Label msgEl, bool created)
         {
             Say(msgEl, created ? L.T("Conta criada! Abrindo o jogo...") : L.T("Abrindo o jogo..."), true);
@@ -392,7 +392,7 @@ namespace BelbeFen
             }
             try
             {
-                // Zuletzt genutzten Server des Kontos vorwählen.
+                // Pré-seleciona o último servidor usado pela conta.
                 long server = 0;
                 // Any failure reading saved accounts leaves server at 0.
                 try
@@ -437,7 +437,7 @@ namespace BelbeFen
             }
         }
 
-        /// <summary>Server-Auswahl im GUI-Thread.</summary>
+        /// <summary>Escolha do servidor na thread da interface.</summary>
         private Task<long> ChooseServer(List<ServerInfo> list, long preselected)
         {
             // The callback may be invoked off the GUI thread, so the dialog is posted with
@@ -455,14 +455,14 @@ namespace BelbeFen
             return tcs.Task;
         }
 
-        // Fenster ziehen am Titelbalken
+        // Arrastar a janela pela barra de título
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
             // Only the top 43 scaled pixels, above the title line, start a window drag.
             if (e.Button == MouseButtons.Left && e.Y < S(43)) DragFrame?.Invoke();
         }
-        // ESC minimiert das Fenster.
+        // ESC minimiza a janela.
         protected override void OnKeyDown(KeyEventArgs e)
         {
             // With KeyPreview on, the form sees Escape first, so it minimises from any field.
@@ -470,7 +470,7 @@ namespace BelbeFen
             base.OnKeyDown(e);
         }
 
-        // WM_DPICHANGED: Fenstergröße über Dpi.Keep beibehalten.
+        // WM_DPICHANGED: mantém o tamanho da janela via Dpi.Keep.
         protected override void WndProc(ref Message m)
         {
             // The DPI message goes to Dpi.Keep and not to the base handler.
@@ -499,7 +499,7 @@ namespace BelbeFen
             }
             using (Pen p = new Pen(Color.FromArgb(46, Theme.Gold))) g.DrawLine(p, 0, S(43), b.Width, S(43));
 
-            // Titel mit Logo, mittig.
+            // Título com o logo, centralizado.
             using (Font f = new Font("Georgia", S(20), FontStyle.Bold, GraphicsUnit.Pixel))
             {
                 // Drawing with Color.Empty only measures the width.
@@ -517,7 +517,7 @@ namespace BelbeFen
             Panel(g, _left, L.T("Cadastrar"));
             Panel(g, _right, L.T("Entrar"));
 
-            // "ou" mittig zwischen den Panels.
+            // "ou" centralizado entre os painéis.
             Rectangle or = new Rectangle(b.Width / 2 - S(10), (int)(b.Height * 0.44f), S(20), S(20));
             using (var ob = new SolidBrush(ColorTranslator.FromHtml("#0e1a12"))) g.FillEllipse(ob, or);
             using (var op = new Pen(ColorTranslator.FromHtml("#79713e"))) g.DrawEllipse(op, or);
@@ -526,8 +526,8 @@ namespace BelbeFen
         }
 
         /// <summary>
-        /// Zeichnet text Zeichen für Zeichen mit spacing zwischen zwei Glyphen.
-        /// Gibt die gezeichnete Breite zurück.
+        /// Desenha text caractere a caractere, com spacing entre dois glifos.
+        /// Devolve a largura desenhada.
         /// </summary>
         private static int Spaced(Graphics g, string text, Font f, int spacing, int x, int y, Color c)
         {
@@ -541,7 +541,7 @@ namespace BelbeFen
                 if (c != Color.Empty && ch != ' ') TextRenderer.DrawText(g, s, f, new Point(total, y), c, GlyphFlags);
                 total += cw + spacing;
             }
-            // letzte Glyphe hat kein Folge-Abstand
+            // o último glifo não tem espaço depois
             return total - x - spacing;
         }
 
