@@ -148,7 +148,7 @@ namespace BelbeFen
     internal static class LangExt
     {
         /// <summary>Acrescenta o idioma escolhido ao dicionário de parâmetros quando não é pt.</summary>
-        public static IDictionary<string, string> WithLang(this System.Collections.Generic.Dictionary<string, string> d)
+        public static IDictionary<string, string> WithLang(this Dictionary<string, string> d)
         {
             // Modifies and returns the same dictionary. For pt nothing is added.
             if (L.Code != "pt") d["lang"] = L.Code;

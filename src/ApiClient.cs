@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace BelbeFen
@@ -30,7 +31,7 @@ namespace BelbeFen
         private readonly CookieContainer _cookies;
         private long _chosen;
 
-        [System.Runtime.InteropServices.DllImport("wininet.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        [DllImport("wininet.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool InternetSetCookieW(string url, string name, string data);
 
         /// <summary>

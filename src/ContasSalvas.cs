@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 
@@ -45,7 +46,7 @@ namespace BelbeFen
         /// <summary>%APPDATA%\NorroDor\contas.txt</summary>
         static string DefaultPath
         {
-            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorroDor", "contas.txt"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorroDor", "contas.txt"); }
         }
         /// <summary>Caminho alternativo do arquivo (null = padrão).</summary>
         public static string FilePath = null;
@@ -100,8 +101,8 @@ namespace BelbeFen
             try
             {
                 string p = PathNow;
-                if (!System.IO.File.Exists(p)) return list;
-                foreach (string line in System.IO.File.ReadAllLines(p, Encoding.UTF8))
+                if (!File.Exists(p)) return list;
+                foreach (string line in File.ReadAllLines(p, Encoding.UTF8))
                 {
                     var a = Parse(line);
                     // Duplicate users (case-insensitive) keep the first line. A read error logs
@@ -167,12 +168,12 @@ namespace BelbeFen
             try
             {
                 string p = PathNow;
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p));
+                Directory.CreateDirectory(Path.GetDirectoryName(p));
                 var sb = new StringBuilder();
                 sb.Append("# NorroDor - contas salvas (senha cifrada pelo Windows/DPAPI, só este usuário deste PC abre). Apagar este arquivo = esquecer todas.\r\n");
                 foreach (var a in _cache) sb.Append(Format(a)).Append("\r\n");
                 // UTF-8 c/ BOM
-                System.IO.File.WriteAllText(p, sb.ToString(), Encoding.UTF8);
+                File.WriteAllText(p, sb.ToString(), Encoding.UTF8);
             }
             catch (Exception ex) { Log.Write("contas save failed: " + ex.Message); }
         }

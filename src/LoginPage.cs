@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -577,12 +578,12 @@ namespace BelbeFen
         /// This must match the rule shown in the registration placeholder and error text: 3 to 16
         /// letters, digits or '_'.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex UserRe = new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9_]{3,16}$");
+        private static readonly Regex UserRe = new Regex(@"^[A-Za-z0-9_]{3,16}$");
         /// <summary>
         /// The local part has 1 to 64 characters. Each label has 1 to 63 characters with no hyphen
         /// at either end, and the last label has 2 to 24 letters. The 254-character limit is
         /// checked separately in DoRegister.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex EmailRe = new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9._%+\-]{1,64}@[A-Za-z0-9](?:[A-Za-z0-9\-]{0,61}[A-Za-z0-9])?(?:\.[A-Za-z0-9](?:[A-Za-z0-9\-]{0,61}[A-Za-z0-9])?)*\.[A-Za-z]{2,24}$");
+        private static readonly Regex EmailRe = new Regex(@"^[A-Za-z0-9._%+\-]{1,64}@[A-Za-z0-9](?:[A-Za-z0-9\-]{0,61}[A-Za-z0-9])?(?:\.[A-Za-z0-9](?:[A-Za-z0-9\-]{0,61}[A-Za-z0-9])?)*\.[A-Za-z]{2,24}$");
     }
 }
