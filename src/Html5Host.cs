@@ -493,7 +493,7 @@ namespace BelbeFen
             catch { }
         }
 
-        public void Focus()
+        public new void Focus()
         {
             if (_wv != null) { try { _wv.Focus(); } catch { } }
         }
